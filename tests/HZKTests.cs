@@ -5,6 +5,9 @@ using System.Linq;
 using JALMENO.LCDTag;
 using Xunit;
 
+// HZK.TextToImage opens the font file unshared: two calls at once would collide
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace JALMENO.LCDTag.Tests
 {
     public class HZKTests
