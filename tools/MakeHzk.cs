@@ -47,10 +47,10 @@ class MakeHzk
                 {
                     byte[] code = { (byte)h, (byte)l };
                     string s = gb.GetString(code);
+                    byte[] back = gb.GetBytes(s);
                     byte[] glyph = new byte[72];
                     // 只画能原样编码回来的字符，空位留白
-                    if (s.Length == 1 && (s[0] < 0xE000 || s[0] > 0xF8FF) && gb.GetBytes(s).Length == 2
-                        && gb.GetBytes(s)[0] == h && gb.GetBytes(s)[1] == l)
+                    if (s.Length == 1 && (s[0] < 0xE000 || s[0] > 0xF8FF) && back.Length == 2 && back[0] == h && back[1] == l)
                     {
                         Draw(g, font, s);
                         for (int x = 0; x < 24; x++)
