@@ -40,7 +40,7 @@ namespace JALMENO.LCDTag
                     throw new Exception("未找到字体文件" + hzkFile);
                 }
 
-                aFile = new FileStream(hzkFile, FileMode.Open);
+                aFile = new FileStream(hzkFile, FileMode.Open, FileAccess.Read, FileShare.Read);
 
                 for (int ii = 0; ii < srcByte.Length; ii++)
                 {

@@ -2,11 +2,9 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using JALMENO.LCDTag;
 using Xunit;
-
-// HZK.TextToImage opens the font file unshared: two calls at once would collide
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace JALMENO.LCDTag.Tests
 {
@@ -52,6 +50,21 @@ namespace JALMENO.LCDTag.Tests
             Assert.NotEqual(song, hei);
             Assert.NotEqual(song, kai);
             Assert.NotEqual(hei, kai);
+        }
+
+        [Fact]
+        public void TextToImage_ConvertsOnManyThreadsAtOnce()
+        {
+            string name = string.Concat(Enumerable.Repeat("可口可乐", 9));
+            byte[] expected = HZK.TextToImage(name, HZKFont.SongTi).ToArray();
+            Task[] threads = Enumerable.Range(0, 4).Select(t => Task.Factory.StartNew(() =>
+            {
+                for (int i = 0; i < 16; i++)
+                {
+                    Assert.Equal(expected, HZK.TextToImage(name, HZKFont.SongTi).ToArray());
+                }
+            }, TaskCreationOptions.LongRunning)).ToArray();
+            Task.WaitAll(threads);
         }
 
         [Fact]
