@@ -147,9 +147,14 @@ namespace JALMENO.LCDTag
         public static void DrawStringImage(MemoryStream ms, string bmpFile)
         {
 
-            // The canvas is 800 pixels wide and each character advances 26, so about 30 characters
-            // fit.
-            Bitmap mybitmap = new Bitmap(800, 50); // 初始化Bitmap对象，设定它的长和宽
+            // The canvas is at least 800 pixels wide and widens so that every character, 26 pixels
+            // each, fits.
+            int count = 0;
+            for (ms.Seek(0, SeekOrigin.Begin); ms.Position < ms.Length; count++)
+            {
+                ms.Seek(ms.ReadByte() == 2 ? 1 : 72, SeekOrigin.Current);
+            }
+            Bitmap mybitmap = new Bitmap(Math.Max(800, count * 26 + 2), 50); // 初始化Bitmap对象，设定它的长和宽
             Graphics g = Graphics.FromImage(mybitmap); // 初始化Graphics对象
             Font font = new Font("宋体", 12);
             Brush fBlack = Brushes.Black;

@@ -72,7 +72,8 @@ namespace JALMENO.LCDTag.Tests
         {
             string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "draw-test.bmp");
             File.Delete(file);
-            HZK.DrawStringImage(HZK.TextToImage("可口", HZKFont.HeiTi), "draw-test.bmp");
+            // 36 characters, the longest name a label takes, reach past 800 pixels
+            HZK.DrawStringImage(HZK.TextToImage(string.Concat(Enumerable.Repeat("可", 36)), HZKFont.HeiTi), "draw-test.bmp");
 
             byte[] glyph = Glyph("Hzk24h");
             int bit = Enumerable.Range(0, 72 * 8).First(n => (glyph[n / 8] & (0x80 >> (n % 8))) != 0);
@@ -80,6 +81,7 @@ namespace JALMENO.LCDTag.Tests
             using (Bitmap bmp = new Bitmap(file))
             {
                 Assert.Equal(Color.Black.ToArgb(), bmp.GetPixel(1 + x, 1 + y).ToArgb());
+                Assert.Equal(Color.Black.ToArgb(), bmp.GetPixel(1 + 35 * 26 + x, 1 + y).ToArgb());
             }
         }
     }
