@@ -224,13 +224,20 @@ namespace JALMENO.LCDTag
             }
             //保存图片
             string file = System.AppDomain.CurrentDomain.BaseDirectory;
-            // The bitmap is saved under the application base directory, then opened by passing the
-            // file path to RunCmd.
+            // The bitmap is saved under the application base directory, then opened through its
+            // file association.
             file += "/" + bmpFile;
             mybitmap.Save(file);
 
             //运行图片文件
-            RunCmd(file, "");
+            try
+            {
+                System.Diagnostics.Process.Start(file);
+            }
+            catch (Exception e)
+            {
+                log.Error("打开图片出错" + file, e);
+            }
         }
 
 
