@@ -228,6 +228,9 @@ namespace JALMENO.LCDTag
             // file association.
             file += "/" + bmpFile;
             mybitmap.Save(file);
+            font.Dispose();
+            g.Dispose();
+            mybitmap.Dispose();
 
             //运行图片文件
             try
