@@ -48,9 +48,9 @@ namespace JALMENO.LCDTag
                     // loop skips its second byte after GetHZ.
                     if ((srcByte[ii] & (0x80)) != 0)
                     {
-                        // A lead byte at the very end of the array has no second byte, so GetHZ
-                        // would read past the array and throw.
-                        GetHZ(srcByte, aFile, hzkStream, ii);
+                        // A lead byte at the very end of the array has no second byte and is dropped.
+                        if (ii + 1 < srcByte.Length)
+                            GetHZ(srcByte, aFile, hzkStream, ii);
                         ii++;
                     }
                     else
