@@ -281,7 +281,7 @@ namespace JALMENO.LCDTag
                 packet.IsProductName = true;
                 packet.ControlAddr = (byte)pickAddr;
                 packet.LCDAddr = (byte)lcdAddr;
-                packet.FunID = 0xF0;
+                packet.FunID = LCDTagPacket.FUNID_UPDATE_NAME_F0;
                 // OperationType carries the frame index, so it wraps past 255; the frame limit
                 // below keeps it far lower.
                 packet.OperationType = (byte)i;
@@ -298,7 +298,7 @@ namespace JALMENO.LCDTag
 
                 packet.ControlAddr = (byte)pickAddr;
                 packet.LCDAddr = (byte)lcdAddr;
-                packet.FunID = 0xF0;
+                packet.FunID = LCDTagPacket.FUNID_UPDATE_NAME_F0;
                 // The end frame is marked by 0x55 and keeps Code and Status, so it holds 2 + 18 =
                 // 20 data bytes like the others.
                 packet.OperationType = 0x55;
@@ -354,10 +354,10 @@ namespace JALMENO.LCDTag
             }
 
             LCDTagPacket packet = new LCDTagPacket();
-            packet.FunID = 0x01;
+            packet.FunID = LCDTagPacket.FUNID_UPDATE_QUANTITY_01;
             packet.ControlAddr = (byte)pickAddr;
             packet.LCDAddr = (byte)lcdAddr;
-            packet.OperationType = 0x03;
+            packet.OperationType = LCDTagPacket.OPERATIONTYPE_UPDATE_QUANTITY_03;
             packet.Code = (byte)pieceQuantity;
             packet.Status = (byte)barQuantity;
 
@@ -438,18 +438,18 @@ namespace JALMENO.LCDTag
             }
 
             LCDTagPacket packet = new LCDTagPacket();
-            packet.FunID = 0x03;
+            packet.FunID = LCDTagPacket.FUNID_LIGHT_03;
             packet.Code = 0x00;
             packet.ControlAddr = (byte)pickAddr;
             packet.LCDAddr = (byte)lcdAddr;
-            packet.OperationType = 0x02;
+            packet.OperationType = LCDTagPacket.OPERATIONTYPE_LIGHT_02;
             if (isOpen)
             {
-                packet.Status = 0x55;
+                packet.Status = LCDTagPacket.Status_LIGHT_ON_55;
             }
             else
             {
-                packet.Status = 0xaa;
+                packet.Status = LCDTagPacket.Status_LIGHT_OFF_aa;
             }
 
 
@@ -529,19 +529,19 @@ namespace JALMENO.LCDTag
             }
 
             LCDTagPacket packet = new LCDTagPacket();
-            packet.FunID = 0x03;
+            packet.FunID = LCDTagPacket.FUNID_SETMODE_03;
             packet.Code = 0x00;
             packet.ControlAddr = (byte)pickAddr;
             packet.LCDAddr = (byte)lcdAddr;
-            packet.OperationType = 0x00;//操作类型 设置模式
+            packet.OperationType = LCDTagPacket.OPERATIONTYPE_SETMODE_00;//操作类型 设置模式
 
             if (isWork)
             {
-                packet.Status = 0x05;//工作模式
+                packet.Status = LCDTagPacket.Status_SETMODE_WORK_05;//工作模式
             }
             else
             {
-                packet.Status = 0x03;//地址模式
+                packet.Status = LCDTagPacket.Status_SETMODE_ADDR_03;//地址模式
             }
             
 
