@@ -575,7 +575,6 @@ namespace JALMENO.LCDTag
         /// <param name="port"></param>
         private void ClearInputBuffer(SerialPort port)
         {
-            int length = port.BytesToRead;
             // ReadExisting is repeated because more bytes may arrive while the buffer is drained.
             while (port.BytesToRead > 0)
             {
