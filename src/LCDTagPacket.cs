@@ -128,7 +128,7 @@ namespace JALMENO.LCDTag
 
         public MemoryStream ToPacket()
         {
-            MemoryStream ream = new MemoryStream();
+            MemoryStream stream = new MemoryStream();
             MemoryStream subPacket = new MemoryStream();
             subPacket.WriteByte(ControlAddr);
             subPacket.WriteByte(LCDAddr);
@@ -153,12 +153,12 @@ namespace JALMENO.LCDTag
             
             //生成数据
             ushort code = CRC16.Generage(subPacket2.ToArray());
-            ream.WriteByte(SignalCode);
-            subPacket2.WriteTo(ream);
+            stream.WriteByte(SignalCode);
+            subPacket2.WriteTo(stream);
             // The checksum is written high byte first after CRC16's byte swap.
-            ream.WriteByte((byte)(code / 256));
-            ream.WriteByte((byte)(code % 256));
-            return ream;
+            stream.WriteByte((byte)(code / 256));
+            stream.WriteByte((byte)(code % 256));
+            return stream;
         }
     }
 }
