@@ -204,19 +204,19 @@ namespace JALMENO.LCDTag
                     {
                         int i3 = i % 3;
                         int i24 = i / 3;
-                        int sss = resultBytes[i];
-                        int jj = 128;
+                        int bits = resultBytes[i];
+                        int mask = 128;
 
                         for (int j = 0; j < 8; j++)
                         {
                             // Bit 7 is the top pixel of each 8-pixel group; i3 selects which of
                             // the three groups in the column.
-                            if ((sss & jj) > 0)
+                            if ((bits & mask) > 0)
                             {
                                 Color c = Color.Black;//使用黑色画点
                                 mybitmap.SetPixel(x + i24, y + (i3 * 8) + j, c);
                             }
-                            jj = jj / 2;
+                            mask = mask / 2;
                         }
                     }
                 }
@@ -255,23 +255,23 @@ namespace JALMENO.LCDTag
             String output = "";
             try
             {
-                var WinExec = new System.Diagnostics.Process();
-                WinExec.StartInfo.FileName = cmd;
-                WinExec.StartInfo.Arguments = args;
+                var process = new System.Diagnostics.Process();
+                process.StartInfo.FileName = cmd;
+                process.StartInfo.Arguments = args;
                 // With UseShellExecute off, the file name is started as an executable, not through
                 // its file association.
-                WinExec.StartInfo.UseShellExecute = false;
-                WinExec.StartInfo.RedirectStandardInput = true;
-                WinExec.StartInfo.RedirectStandardOutput = true;
-                WinExec.StartInfo.CreateNoWindow = true;
-                WinExec.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
-                WinExec.Start();
+                process.StartInfo.UseShellExecute = false;
+                process.StartInfo.RedirectStandardInput = true;
+                process.StartInfo.RedirectStandardOutput = true;
+                process.StartInfo.CreateNoWindow = true;
+                process.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+                process.Start();
                 // Output is read to the end before WaitForExit so a full pipe cannot block the
                 // child.
-                output = WinExec.StandardOutput.ReadToEnd();
+                output = process.StandardOutput.ReadToEnd();
                 Console.WriteLine(output);
-                WinExec.WaitForExit();
-                WinExec.Close();
+                process.WaitForExit();
+                process.Close();
             }
             catch (Exception e)
             {
