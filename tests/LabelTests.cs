@@ -17,7 +17,7 @@ namespace JALMENO.LCDTag.Tests
     }
 
     /// <summary>
-    /// Every job through LCDTagAPI's port-name overloads against the label stand-in.
+    /// Every operation through LCDTagAPI's port-name overloads against the label stand-in.
     /// </summary>
     public class LabelTests : IClassFixture<LabelStubFixture>, IDisposable
     {
